@@ -10,6 +10,13 @@ namespace ELRONEX.Core.Networking
         /// <summary>
         ///     Initializes a new instance of the <see cref="ConnectionException"/> class.
         /// </summary>
+        public ConnectionException()
+        {
+        }
+
+        /// <summary>
+        ///     Initializes a new instance of the <see cref="ConnectionException"/> class.
+        /// </summary>
         /// <param name="message">The message.</param>
         public ConnectionException(String message)
             : base(message)

@@ -238,7 +238,7 @@ namespace ELRONEX.Core.Networking
             }
         }
 
-        private void RaiseAcknowledgeReceived(object sender, EventArgs e)
+        private void RaiseAcknowledgeReceived(object sender, System.EventArgs e)
         {
             // Arguments of any other type are dropped without raising the event.
             var args = e as MessageReceivedEventArgs<T>;
@@ -248,7 +248,7 @@ namespace ELRONEX.Core.Networking
             }
         }
 
-        private void RaiseMessageReceived(object sender, EventArgs e)
+        private void RaiseMessageReceived(object sender, System.EventArgs e)
         {
             var args = e as MessageReceivedEventArgs<T>;
             if (args != null)
@@ -257,7 +257,7 @@ namespace ELRONEX.Core.Networking
             }
         }
 
-        private void RaiseMessageLost(object sender, EventArgs e)
+        private void RaiseMessageLost(object sender, System.EventArgs e)
         {
             var args = e as MessageLostEventArgs;
             if (args != null)
@@ -266,7 +266,7 @@ namespace ELRONEX.Core.Networking
             }
         }
 
-        private void MessageHandlerTriggerAcknowledgeEvent(object o, EventArgs args)
+        private void MessageHandlerTriggerAcknowledgeEvent(object o, System.EventArgs args)
         {
             var e = args as TriggerAcknowledgeEventArgs<T>;
             if (e != null)
@@ -359,7 +359,7 @@ namespace ELRONEX.Core.Networking
             // by closing the session, which calls Dispose on this object from that same thread.
             if (SocketClosedEvent != null)
             {
-                SocketClosedEvent(this, new EventArgs());
+                SocketClosedEvent(this, new System.EventArgs());
             }
         }
 

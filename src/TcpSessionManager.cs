@@ -341,7 +341,7 @@ namespace ELRONEX.Core.Networking
             }
         }
 
-        private void EstablishSession(object o, EventArgs args)
+        private void EstablishSession(object o, System.EventArgs args)
         {
             // Direct cast, so the connection handler must raise this event with
             // SessionCreatedEventArgs.
@@ -404,7 +404,7 @@ namespace ELRONEX.Core.Networking
         {
             if (SessionCreatedEvent != null)
             {
-                SessionCreatedEvent(this, new EventArgs());
+                SessionCreatedEvent(this, new System.EventArgs());
             }
         }
 
@@ -435,7 +435,7 @@ namespace ELRONEX.Core.Networking
         /// </summary>
         /// <param name="o">Object Sender</param>
         /// <param name="args">event data</param>
-        private void AddConnection(object o, EventArgs args)
+        private void AddConnection(object o, System.EventArgs args)
         {
             var e = args as ConnectionReceivedEventArgs;
             ISocket socket = e.Socket;
@@ -467,7 +467,7 @@ namespace ELRONEX.Core.Networking
         /// </summary>
         /// <param name="o"> Sender object </param>
         /// <param name="args"> Event  Args</param>
-        private void HandleSocketClosed(object o, EventArgs args)
+        private void HandleSocketClosed(object o, System.EventArgs args)
         {
             // Raised by the session's receive or write thread, so the whole close runs on that
             // thread.
@@ -481,7 +481,7 @@ namespace ELRONEX.Core.Networking
         /// </summary>
         /// <param name="o">Object Sender</param>
         /// <param name="args">event data</param>
-        private void AcknowledgeReceivedEventRaised(object o, EventArgs args)
+        private void AcknowledgeReceivedEventRaised(object o, System.EventArgs args)
         {
             // Relays the session's arguments unchanged with the manager as sender; the cast throws
             // if another type arrives.
@@ -497,7 +497,7 @@ namespace ELRONEX.Core.Networking
         /// </summary>
         /// <param name="sender">Object Sender</param>
         /// <param name="args">event data</param>
-        private void MessageLostEventRaised(object sender, EventArgs args)
+        private void MessageLostEventRaised(object sender, System.EventArgs args)
         {
             var e = (MessageLostEventArgs) args;
             if (MessageLostEvent != null)
@@ -511,7 +511,7 @@ namespace ELRONEX.Core.Networking
         /// </summary>
         /// <param name="sender">Object Sender</param>
         /// <param name="args">event data</param>
-        private void MessageReceivedEventRaised(object sender, EventArgs args)
+        private void MessageReceivedEventRaised(object sender, System.EventArgs args)
         {
             var e = (MessageReceivedEventArgs<T>) args;
             if (MessageReceivedEvent != null)

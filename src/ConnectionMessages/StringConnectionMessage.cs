@@ -6,6 +6,7 @@
  */
 using ELRONEX.Core.Networking.Encodings;
 using ELRONEX.Core.Networking.Interfaces;
+using ELRONEX.Core.Utilities;
 
 namespace ELRONEX.Core.Networking.ConnectionMessages
 {

@@ -42,13 +42,13 @@ namespace ELRONEX.Core.Networking.Encodings
             using (var strbuf = new MemoryStream())
             using (var strwriter = new StreamWriter(strbuf) { AutoFlush = true })
             {
-                // AutoFlush pushes the written characters into strbuf at once, before its buffer
-                // is taken.
+                // AutoFlush pushes the written characters into strbuf at once, before its written
+                // bytes are taken.
                 strwriter.Write(message);
 
                 strbuf.Position = 0;
 
-                return strbuf.GetBuffer();
+                return strbuf.ToArray();
             }
         }
     }

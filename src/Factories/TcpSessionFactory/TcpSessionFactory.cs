@@ -3,7 +3,6 @@
  * handler in a new TcpSession and adds the session handler supplied at construction. All sessions
  * from one factory therefore share that session handler.
  */
-using ELRONEX.Core.Networking.Sessions;
 using ELRONEX.Core.Networking.Interfaces;
 
 namespace ELRONEX.Core.Networking.Factories.TcpSessionFactory
