@@ -185,8 +185,16 @@ namespace ELRONEX.Core.Networking
                 logger.Info("Exception occured firing connection event");
             }
 
-            // Re-arming only after each connection keeps exactly one accept pending at a time.
-            accepted.BeginAccept(TcpListenerAcceptCallback, accepted);
+            // Re-arming only after each connection keeps exactly one accept pending at a time. A
+            // handler may have disposed the listener meanwhile, which ends the loop quietly.
+            try
+            {
+                accepted.BeginAccept(TcpListenerAcceptCallback, accepted);
+            }
+            catch (ObjectDisposedException)
+            {
+                logger.Info("Listener was disposed");
+            }
             
         }
 

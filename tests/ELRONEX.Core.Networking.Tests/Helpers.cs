@@ -1,9 +1,25 @@
 /*
- * What the tests share: a logger that keeps its lines and a clock that the test moves.
+ * What the tests share: a logger that keeps its lines, a clock that the test moves, and a node
+ * that wires a string session manager from the real classes as the program does.
  */
 using System;
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using ELRONEX.Core.Interfaces;
+using ELRONEX.Core.Networking.ConnectionHandlers;
+using ELRONEX.Core.Networking.ConnectionMessages;
+using ELRONEX.Core.Networking.EventArgs;
+using ELRONEX.Core.Networking.Encodings;
+using ELRONEX.Core.Networking.Factories.MessageHandlerFactory;
+using ELRONEX.Core.Networking.Factories.PendingMessageFactory;
+using ELRONEX.Core.Networking.Factories.TcpSessionFactory;
+using ELRONEX.Core.Networking.Interfaces;
+using ELRONEX.Core.Networking.SessionHandling;
+using ELRONEX.Core.Networking.Utils;
+using IntegrityTools;
+using Xunit;
 
 namespace ELRONEX.Core.Networking.Tests
 {
@@ -16,6 +32,113 @@ namespace ELRONEX.Core.Networking.Tests
 
     public class TestClock : IDateTime
     {
-        public DateTime Now { get; set; } = new DateTime(2026, 1, 1);
+        private long ticks = new DateTime(2026, 1, 1).Ticks;
+
+        /// <summary>Milliseconds that each read of Now moves the clock on.</summary>
+        public int StepPerRead;
+
+        public DateTime Now => new DateTime(Interlocked.Add(ref ticks, TimeSpan.TicksPerMillisecond * StepPerRead));
+
+        public void Advance(int milliseconds) => Interlocked.Add(ref ticks, TimeSpan.TicksPerMillisecond * milliseconds);
+    }
+
+    public static class Net
+    {
+        public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+
+        public static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint) probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        public static IPEndPoint Loopback(int port) => new IPEndPoint(IPAddress.Loopback, port);
+
+        public static Socket Connect(int port)
+        {
+            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 10000 };
+            socket.Connect(Loopback(port));
+            return socket;
+        }
+
+        /// <summary>Reads exactly count bytes, or fewer when the peer closes.</summary>
+        public static byte[] Read(Socket socket, int count)
+        {
+            var buffer = new byte[count];
+            int read = 0, n = 1;
+            while (read < count && (n = socket.Receive(buffer, read, count - read, SocketFlags.None)) > 0)
+                read += n;
+            return read == count ? buffer : buffer[..read];
+        }
+
+        public static void Eventually(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, Timeout));
+
+        public static void Signalled(SemaphoreSlim signal) => Assert.True(signal.Wait(Timeout));
+
+        public static T Next<T>(BlockingCollection<T> items)
+        {
+            Assert.True(items.TryTake(out T item, Timeout));
+            return item;
+        }
+    }
+
+    /// <summary>
+    ///     A string session manager wired from the real classes as Program wires it, with its events
+    ///     collected for the test.
+    /// </summary>
+    public sealed class Node : IDisposable
+    {
+        public readonly int Port = Net.FreePort();
+        public readonly ListLogger Logger = new ListLogger();
+        public readonly TcpSessionManager<string> Manager;
+        public readonly PendingQueue<string> Queue;
+        public readonly BlockingCollection<string> Received = new BlockingCollection<string>();
+        public readonly BlockingCollection<string> Acknowledged = new BlockingCollection<string>();
+        public readonly SemaphoreSlim Created = new SemaphoreSlim(0), Closed = new SemaphoreSlim(0), Lost = new SemaphoreSlim(0);
+        public readonly BlockingCollection<IPAddress> AddressChanges = new BlockingCollection<IPAddress>();
+
+        public Node(bool master, IDateTime clock = null, int queueCap = 1000000, int assemblerTimeout = 5000)
+        {
+            clock = clock ?? new SystemDateTime();
+            var crc = new CRCCalculator();
+            var encoding = new StringEncoding();
+            var parser = new ELRONEXMessageParser(100, new ByteParser(),
+                new MessageAssembler(assemblerTimeout, crc, Logger), new MessageDisassembler(crc));
+            var queue = Queue = new PendingQueue<string>(queueCap);
+            var pendingMessageFactory = new PendingMessageFactory<string>(parser.FrameSize);
+            var queueHandler = new NetworkQueueHandler.NetworkQueueHandler<string>(encoding, queue, parser,
+                pendingMessageFactory, (ushort) (master ? 1 : 10001), Logger);
+            var sessionFactory = new TcpSessionFactory<string>(new SessionHandler<string>(queue, encoding, clock, 500, 4096, Logger));
+            var messageHandlerFactory = new MessageHandlerFactory<string>(encoding, new StringConnectionMessage(),
+                pendingMessageFactory, clock, 1000, 3, Logger);
+            IConnectionHandler<string> handler = master
+                ? new MasterConnectionHandler<string>(sessionFactory, messageHandlerFactory)
+                : new SlaveConnectionHandler<string>(sessionFactory, messageHandlerFactory);
+            Manager = new TcpSessionManager<string>(new TcpListener(Port, Logger), handler, parser, queueHandler, Logger);
+
+            Manager.SessionCreatedEvent += (s, e) => Created.Release();
+            Manager.SessionClosedEvent += (s, e) => Closed.Release();
+            Manager.MessageLostEvent += (s, e) => Lost.Release();
+            Manager.MessageReceivedEvent += (s, e) => Received.Add(((MessageReceivedEventArgs<string>) e).Message);
+            Manager.AcknowledgeReceivedEvent += (s, e) => Acknowledged.Add(((MessageReceivedEventArgs<string>) e).Message);
+            Manager.DestinationAddressChangedEvent += (s, e) => AddressChanges.Add(((DestinationAddressEventArgs) e).Address);
+        }
+
+        /// <summary>A listening slave and a master connected to it, each with a session.</summary>
+        public static (Node master, Node slave) Pair()
+        {
+            var slave = new Node(false);
+            Assert.True(slave.Manager.StartListening());
+            var master = new Node(true);
+            master.Manager.EstablishConnection(Net.Loopback(slave.Port));
+            Net.Signalled(master.Created);
+            Net.Signalled(slave.Created);
+            return (master, slave);
+        }
+
+        public void Dispose() => Manager.Dispose();
     }
 }
