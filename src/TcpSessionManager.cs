@@ -352,6 +352,10 @@ namespace ELRONEX.Core.Networking
             _waitingOutgoingAttempts.Remove(session.Socket);
             if (session.Active)
             {
+                // A session being replaced is closed and detached first, so its late socket closed
+                // event cannot close the new one.
+                if (_currentSession != null)
+                    CloseSession();
             	// Cleared before the session starts so bytes left from the previous session are
             	// not joined to the new one's frames.
             	_messageParser.ClearBuffers();

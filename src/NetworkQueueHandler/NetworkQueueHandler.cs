@@ -1,7 +1,7 @@
 /*
  * Turns outgoing objects into queued frame sets. Each message is encoded, segmented by the parser
  * under the current identifier, wrapped in a pending message and added to the pending queue under
- * an identifier. Identifiers grow by one per message and roll back to the minimum before reaching
+ * that identifier. Identifiers grow by one per message and roll back to the minimum before reaching
  * the minimum plus 9999.
  */
 using ELRONEX.Core.Interfaces;
@@ -59,9 +59,7 @@ namespace ELRONEX.Core.Networking.NetworkQueueHandler
         public bool AppendToQueue(T message, bool isHeartbeat)
         {
             var encodedMessage = _messageEncoder.Encode(message);
-            // Segmentation takes the identifier as it stands before the rollover check below.
-            var pendingMessageData = _messageParser.SegmentData(encodedMessage, MessageIdentifier);
-            
+
             // Example with a minimum of 1: the maximum is 10000. When the identifier is 9999 the
             // test 9999 + 1 == 10000 holds, so it is reset to 1. Queue keys therefore run from 1
             // to 9998 and then start over.
@@ -70,6 +68,9 @@ namespace ELRONEX.Core.Networking.NetworkQueueHandler
                 MessageIdentifier = _minMessageIdentifier;
                 _logger.Info("Roll back message identifier from start");
             }
+            // Segmentation takes the identifier after the rollover check, the same one the entry
+            // is queued under.
+            var pendingMessageData = _messageParser.SegmentData(encodedMessage, MessageIdentifier);
 
             // Post-increment: the current identifier becomes the queue key, and the next call
             // starts from the value after it. The return value is whatever the queue's Add

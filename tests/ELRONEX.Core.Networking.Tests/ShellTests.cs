@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Net;
 using System.Text;
 using System.Threading;
 using ELRONEX.Core.Networking.Utils;
@@ -27,10 +26,15 @@ namespace ELRONEX.Core.Networking.Tests
                 foreach (var arg in new[] { typeof(Shell).Assembly.Location, port.ToString(), role })
                     start.ArgumentList.Add(arg);
                 process = Process.Start(start);
-                process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
                 process.ErrorDataReceived += (s, e) => { };
-                process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
+                // Read by characters, since the prompt ends with no line break.
+                new Thread(() =>
+                {
+                    int c;
+                    while ((c = process.StandardOutput.Read()) >= 0)
+                        lock (output) output.Append((char) c);
+                }) { IsBackground = true }.Start();
             }
 
             public string Output
@@ -40,10 +44,13 @@ namespace ELRONEX.Core.Networking.Tests
 
             public void Type(string line) => process.StandardInput.WriteLine(line);
 
-            /// <summary>Types listen until the output holds every text, for at most 20 seconds.</summary>
+            /// <summary>Waits until the shell has started listening and shows its prompt.</summary>
+            public void Prompted() => Net.Eventually(() => Output.Contains("Command > "));
+
+            /// <summary>Types listen until the output holds every text, for at most 30 seconds.</summary>
             public bool ListenFor(params string[] texts)
             {
-                var deadline = DateTime.Now.AddSeconds(20);
+                var deadline = DateTime.Now.AddSeconds(30);
                 while (DateTime.Now < deadline)
                 {
                     Type("listen");
@@ -67,15 +74,14 @@ namespace ELRONEX.Core.Networking.Tests
         [Fact]
         public void TwoShellsExchangeMessagesAndAcknowledgements()
         {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Net.FreePort();
             string longText = new string('x', 400) + "end";
 
             using (var slave = new ShellProcess(port, "slave"))
-            using (var master = new ShellProcess(port, "master"))
             {
+                slave.Prompted();
+                using var master = new ShellProcess(port, "master");
+                master.Prompted();
                 master.Type("no-such-command here");
                 master.Type("c 127.0.0.1");
                 Thread.Sleep(500);

@@ -15,7 +15,7 @@ namespace ELRONEX.Core.Networking.Factories.PendingMessageFactory {
 
 		public PendingMessage<T> CreatePendingMessage(ICollection<byte[]> collection, T message,
 			bool isHeartbeat) {
-			return new PendingMessage<T>(collection, frameSize, default(T), isHeartbeat);
+			return new PendingMessage<T>(collection, frameSize, message, isHeartbeat);
 		}
 	}
 }
