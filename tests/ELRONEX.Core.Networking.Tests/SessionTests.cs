@@ -173,11 +173,14 @@ namespace ELRONEX.Core.Networking.Tests
                 Assert.False(master.Manager.ActiveConnection);
                 Net.Signalled(slave.Closed);
                 Assert.False(slave.Manager.ActiveConnection);
+            }
 
-                master.Manager.EstablishConnection(Net.Loopback(slave.Port));
-                Net.Signalled(slave.Created);
+            (master, slave) = Node.Pair();
+            using (slave)
+            {
                 master.Dispose();
-                Net.Signalled(master.Closed);
+                Assert.Equal(1, master.Closed.CurrentCount);
+                Assert.False(master.Manager.ActiveConnection);
                 Net.Signalled(slave.Closed);
             }
         }
