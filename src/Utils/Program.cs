@@ -1,6 +1,6 @@
 /*
  * Starts the typed-command shell: Program PORT master|slave. It wires one string session manager
- * from the library's own classes, listening on PORT, and hands it to Shell. The master sends the
+ * from the library's own classes (CreateSessionManager), listening on PORT, and hands it to Shell. The master sends the
  * connection message and the slave waits for it, so two shells talk when one of each runs. The two
  * roles number their messages from ranges that do not overlap, because a message whose identifier
  * matches one of the receiver's own pending messages is taken as its acknowledgement.
@@ -32,13 +32,21 @@ namespace ELRONEX.Core.Networking.Utils {
 			int port = int.Parse(args[0]);
 			bool master = args[1].ToLower() == "master";
 
-			ILogger logger = new StandardErrorLogger();
-			IDateTime dateTime = new SystemDateTime();
+			using (var manager = CreateSessionManager(port, master, new StandardErrorLogger(), new SystemDateTime(),
+				new PendingQueue<string>(QueueCap), AssemblerTimeout))
+				new Shell(manager).Start(port);
+		}
+
+		/// <summary>
+		///     Wires a string session manager for the role, listening on port, over the given
+		///     outgoing queue.
+		/// </summary>
+		public static TcpSessionManager<string> CreateSessionManager(int port, bool master, ILogger logger,
+			IDateTime dateTime, PendingQueue<string> queue, int assemblerTimeout) {
 			ICRCCalculator crc = new CRCCalculator();
 			var encoding = new StringEncoding();
 			var parser = new ELRONEXMessageParser(SegmentSize, new ByteParser(),
-				new MessageAssembler(AssemblerTimeout, crc, logger), new MessageDisassembler(crc));
-			var queue = new PendingQueue<string>(QueueCap);
+				new MessageAssembler(assemblerTimeout, crc, logger), new MessageDisassembler(crc));
 			var pendingMessageFactory = new PendingMessageFactory<string>(parser.FrameSize);
 			var queueHandler = new NetworkQueueHandler.NetworkQueueHandler<string>(encoding, queue, parser,
 				pendingMessageFactory, (ushort) (master ? 1 : 10001), logger);
@@ -50,9 +58,8 @@ namespace ELRONEX.Core.Networking.Utils {
 				? new MasterConnectionHandler<string>(sessionFactory, messageHandlerFactory)
 				: new SlaveConnectionHandler<string>(sessionFactory, messageHandlerFactory);
 
-			using (var manager = new TcpSessionManager<string>(new TcpListener(port, logger), connectionHandler,
-				parser, queueHandler, logger))
-				new Shell(manager).Start(port);
+			return new TcpSessionManager<string>(new TcpListener(port, logger), connectionHandler, parser,
+				queueHandler, logger);
 		}
 	}
 }

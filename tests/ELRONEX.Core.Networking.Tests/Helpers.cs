@@ -1,6 +1,6 @@
 /*
  * What the tests share: a logger that keeps its lines, a clock that the test moves, and a node
- * that wires a string session manager from the real classes as the program does.
+ * whose string session manager the program's own CreateSessionManager wires.
  */
 using System;
 using System.Collections.Concurrent;
@@ -8,17 +8,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using ELRONEX.Core.Interfaces;
-using ELRONEX.Core.Networking.ConnectionHandlers;
-using ELRONEX.Core.Networking.ConnectionMessages;
 using ELRONEX.Core.Networking.EventArgs;
-using ELRONEX.Core.Networking.Encodings;
-using ELRONEX.Core.Networking.Factories.MessageHandlerFactory;
-using ELRONEX.Core.Networking.Factories.PendingMessageFactory;
-using ELRONEX.Core.Networking.Factories.TcpSessionFactory;
-using ELRONEX.Core.Networking.Interfaces;
-using ELRONEX.Core.Networking.SessionHandling;
 using ELRONEX.Core.Networking.Utils;
-using IntegrityTools;
 using Xunit;
 
 namespace ELRONEX.Core.Networking.Tests
@@ -86,7 +77,7 @@ namespace ELRONEX.Core.Networking.Tests
     }
 
     /// <summary>
-    ///     A string session manager wired from the real classes as Program wires it, with its events
+    ///     A string session manager wired by the program's own CreateSessionManager, with its events
     ///     collected for the test.
     /// </summary>
     public sealed class Node : IDisposable
@@ -102,22 +93,8 @@ namespace ELRONEX.Core.Networking.Tests
 
         public Node(bool master, IDateTime clock = null, int queueCap = 1000000, int assemblerTimeout = 5000)
         {
-            clock = clock ?? new SystemDateTime();
-            var crc = new CRCCalculator();
-            var encoding = new StringEncoding();
-            var parser = new ELRONEXMessageParser(100, new ByteParser(),
-                new MessageAssembler(assemblerTimeout, crc, Logger), new MessageDisassembler(crc));
-            var queue = Queue = new PendingQueue<string>(queueCap);
-            var pendingMessageFactory = new PendingMessageFactory<string>(parser.FrameSize);
-            var queueHandler = new NetworkQueueHandler.NetworkQueueHandler<string>(encoding, queue, parser,
-                pendingMessageFactory, (ushort) (master ? 1 : 10001), Logger);
-            var sessionFactory = new TcpSessionFactory<string>(new SessionHandler<string>(queue, encoding, clock, 500, 4096, Logger));
-            var messageHandlerFactory = new MessageHandlerFactory<string>(encoding, new StringConnectionMessage(),
-                pendingMessageFactory, clock, 1000, 3, Logger);
-            IConnectionHandler<string> handler = master
-                ? new MasterConnectionHandler<string>(sessionFactory, messageHandlerFactory)
-                : new SlaveConnectionHandler<string>(sessionFactory, messageHandlerFactory);
-            Manager = new TcpSessionManager<string>(new TcpListener(Port, Logger), handler, parser, queueHandler, Logger);
+            Queue = new PendingQueue<string>(queueCap);
+            Manager = Program.CreateSessionManager(Port, master, Logger, clock ?? new SystemDateTime(), Queue, assemblerTimeout);
 
             Manager.SessionCreatedEvent += (s, e) => Created.Release();
             Manager.SessionClosedEvent += (s, e) => Closed.Release();
