@@ -19,16 +19,10 @@ namespace ELRONEX.Core.Networking
         }
 
         /// <summary>
-        ///     IANA interface types (IF_TYPE_*).
+        ///     IANA interface types (IF_TYPE_*): the type of IfType, whose values nothing compares.
         /// </summary>
         private enum InterfaceType : uint
         {
-            Other = 1,
-            EthernetCsmacd = 6,
-            Ppp = 23,
-            SoftwareLoopback = 24,
-            Ieee80211 = 71,
-            Tunnel = 131
         }
 
         /// <summary>
@@ -36,13 +30,7 @@ namespace ELRONEX.Core.Networking
         /// </summary>
         private enum IfOperStatus : uint
         {
-            Up = 1,
-            Down = 2,
-            Testing = 3,
-            Unknown = 4,
-            Dormant = 5,
-            NotPresent = 6,
-            LowerLayerDown = 7
+            Up = 1
         }
 
         /// <summary>
