@@ -1,9 +1,10 @@
 /*
  * Starts the typed-command shell: Program PORT master|slave. It wires one string session manager
- * from the library's own classes (CreateSessionManager), listening on PORT, and hands it to Shell. The master sends the
- * connection message and the slave waits for it, so two shells talk when one of each runs. The two
- * roles number their messages from ranges that do not overlap, because a message whose identifier
- * matches one of the receiver's own pending messages is taken as its acknowledgement.
+ * from the library's own classes (CreateSessionManager), listening on PORT, and hands it to Shell.
+ * The master sends the connection message and the slave waits for it, so two shells talk when one
+ * of each runs. The two roles number their messages from ranges that do not overlap, because a
+ * message whose identifier matches one of the receiver's own pending messages is taken as its
+ * acknowledgement.
  */
 using System;
 using ELRONEX.Core;
