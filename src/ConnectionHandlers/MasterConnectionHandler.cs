@@ -81,11 +81,11 @@ namespace ELRONEX.Core.Networking.ConnectionHandlers
 
                     // Send the connection message to the server
                     Int32 writeLength = 0;
-                    // writeLength counts the bytes sent so far, and the loop repeats until it
-                    // reaches the length of the connection message.
+                    // writeLength counts the bytes sent so far, and each send asks for the bytes
+                    // that remain until it reaches the length of the connection message.
                     while (writeLength < MessageHandlerFactory.ConnectionMessage.ConnectionMessageBytes.Length)
                     {
-                        int read = socket.Send(MessageHandlerFactory.ConnectionMessage.ConnectionMessageBytes, writeLength, MessageHandlerFactory.ConnectionMessage.ConnectionMessageBytes.Length, SocketFlags.None);
+                        int read = socket.Send(MessageHandlerFactory.ConnectionMessage.ConnectionMessageBytes, writeLength, MessageHandlerFactory.ConnectionMessage.ConnectionMessageBytes.Length - writeLength, SocketFlags.None);
                         writeLength += read;
                         // A send that reports zero bytes is treated as a dead connection; without
                         // this check the loop could repeat forever.

@@ -1,9 +1,10 @@
 /*
  * Runs the slave side of the handshake asynchronously: HandleConnection starts a receive into a
  * buffer sized to the expected connection message and returns at once. ReceiveCallback runs when
- * data arrives and checks that the bytes match the connection message; only then does it create
- * the session and raise the session created event. A CallbackState object carries the buffer, the
- * socket and the caller's pending queue and parser from the start of the receive to its callback.
+ * data arrives, receives again until the buffer is full, and checks that the bytes match the
+ * connection message; only then does it create the session and raise the session created event.
+ * A CallbackState object carries the buffer, the socket and the caller's pending queue and parser
+ * from the start of the receive to its callback.
  * A failed or mismatched handshake closes the socket and raises no exception to the caller.
  */
 using System;
@@ -61,7 +62,7 @@ namespace ELRONEX.Core.Networking.ConnectionHandlers
             };
 
             // The receive asks for exactly ConnectionMessageBytes.Length bytes, one connection
-            // message's worth.
+            // message's worth, and the callback receives again until all of them are in.
             socket.BeginReceive(state.Buffer, 0, state.Buffer.Count(), SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
         }
 
@@ -81,6 +82,13 @@ namespace ELRONEX.Core.Networking.ConnectionHandlers
             try
             {
                 var length = socket.EndReceive(callbackResult);
+                state.Received += length;
+                // A part of the message is kept, and the receive goes on for the rest of it.
+                if (length != 0 && state.Received < state.Buffer.Length)
+                {
+                    socket.BeginReceive(state.Buffer, state.Received, state.Buffer.Length - state.Received, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
+                    return;
+                }
                 // A length of zero means the peer closed the connection. Otherwise the whole
                 // buffer must equal the connection message byte for byte; a buffer that differs at
                 // any position is rejected like a closed connection.
@@ -121,6 +129,11 @@ namespace ELRONEX.Core.Networking.ConnectionHandlers
             /// connection message in ReceiveCallback.
             /// </summary>
             public byte[] Buffer { get; set; }
+
+            /// <summary>
+            /// The number of bytes of the connection message received so far.
+            /// </summary>
+            public int Received { get; set; }
 
             public ISocket Socket { get; set; }
 

@@ -1,14 +1,18 @@
 /*
- * What the tests share: a logger that keeps its lines, a clock that the test moves, and a node
- * whose string session manager the program's own CreateSessionManager wires.
+ * What the tests share: a logger that keeps its lines, a clock that the test moves, a socket that
+ * sends a few bytes a call, and a node whose string session manager the program's own
+ * CreateSessionManager wires.
  */
 using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using ELRONEX.Core.Interfaces;
 using ELRONEX.Core.Networking.EventArgs;
+using ELRONEX.Core.Networking.Interfaces;
 using ELRONEX.Core.Networking.Utils;
 using Xunit;
 
@@ -73,6 +77,34 @@ namespace ELRONEX.Core.Networking.Tests
         {
             Assert.True(items.TryTake(out T item, Timeout));
             return item;
+        }
+    }
+
+    /// <summary>A socket that sends at most three bytes a call, as one with a full send buffer may.</summary>
+    public class ShortSendSocket : DispatchProxy
+    {
+        private ISocket inner;
+
+        public static ISocket Over(ISocket inner)
+        {
+            var socket = Create<ISocket, ShortSendSocket>();
+            ((ShortSendSocket) (object) socket).inner = inner;
+            return socket;
+        }
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            if (method.Name == nameof(ISocket.Send))
+                args[2] = Math.Min((int) args[2], 3);
+            try
+            {
+                return method.Invoke(inner, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Throw(e.InnerException);
+                throw;
+            }
         }
     }
 

@@ -26,6 +26,13 @@ namespace ELRONEX.Core.Networking.Tests
                 Assert.Equal(IPAddress.Loopback, Net.Next(slave.AddressChanges));
                 Assert.Equal(IPAddress.Loopback, slave.Manager.RemoteEndPoint.Address);
                 Assert.Equal(new IPEndPoint(IPAddress.Loopback, slave.Port), master.Manager.RemoteEndPoint);
+
+                // A connection message split across two reads still makes a session.
+                using var split = Net.Connect(slave.Port);
+                split.Send(Connect[..3]);
+                Thread.Sleep(200);
+                split.Send(Connect[3..]);
+                Net.Signalled(slave.Created);
             }
         }
 
@@ -36,7 +43,8 @@ namespace ELRONEX.Core.Networking.Tests
             using (var master = new Node(true))
             {
                 slave.Manager.StartListening();
-                master.Manager.EstablishConnection(new TcpSocket(Net.Connect(slave.Port)));
+                // A socket that sends the connection message a few bytes at a time.
+                master.Manager.EstablishConnection(ShortSendSocket.Over(new TcpSocket(Net.Connect(slave.Port))));
 
                 Net.Signalled(master.Created);
                 Net.Signalled(slave.Created);
