@@ -86,7 +86,7 @@ namespace ELRONEX.Core.Networking.Utils {
 		public ICollection<byte[]> SegmentData(byte[] data, ushort sendIdentifier) {
 			// The piece count rounds up: 250 bytes with segment 100 gives 3 frames carrying 100,
 			// 100 and 50 bytes.
-			uint number = (ushort) Math.Ceiling((double) data.Length/segmentSize);
+			uint number = (uint) Math.Ceiling((double) data.Length/segmentSize);
 			var messageBuffers = new List<byte[]>((int) number);
 			byte[] packetIDBit = BitConverter.GetBytes(sendIdentifier);
 			byte[] seqLengthBit = BitConverter.GetBytes(number);

@@ -55,6 +55,20 @@ namespace ELRONEX.Core.Networking.Tests
         }
 
         [Fact]
+        public void MessageOfMoreThan65535FramesComesBackWhole()
+        {
+            var crc = new CRCCalculator();
+            var smallFrames = new ELRONEXMessageParser(1, new ByteParser(),
+                new MessageAssembler(1000, crc, new ListLogger()), new MessageDisassembler(crc));
+            var payload = Payload(65537);
+
+            var frames = smallFrames.SegmentData(payload, 2).SelectMany(f => f).ToArray();
+
+            var message = Assert.Single(smallFrames.GetCompletedMessages(Start, frames, frames.Length));
+            Assert.Equal(payload, message.Message);
+        }
+
+        [Fact]
         public void BytesBeforeAHeaderAreSkipped()
         {
             var frames = parser.SegmentData(Payload(150), 3).ToArray();
