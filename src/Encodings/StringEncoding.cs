@@ -26,9 +26,9 @@ namespace ELRONEX.Core.Networking.Encodings
                 strbuf.Write(message, 0, message.Count());
                 strbuf.Position = 0;
 
-                // ReadLine returns text only up to the first line break, so the bytes of a
-                // two-line text decode to the first line only, and an empty array gives null.
-                return strreader.ReadLine();
+                // ReadToEnd returns the whole text, line breaks included, and an empty array gives
+                // an empty string.
+                return strreader.ReadToEnd();
             }
         }
 

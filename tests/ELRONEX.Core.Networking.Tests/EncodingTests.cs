@@ -21,6 +21,7 @@ namespace ELRONEX.Core.Networking.Tests
 
             Assert.Equal(5, bytes.Length);
             Assert.Equal("hello", encoding.Decode(bytes));
+            Assert.Equal("two\nlines", encoding.Decode(encoding.Encode("two\nlines")));
         }
 
         [Fact]
