@@ -85,8 +85,9 @@ namespace ELRONEX.Core.Networking
             }
             try
             {
+                // A socket from an earlier call is closed, leaving the listener undisposed.
                 if (listener != null)
-                    Dispose();
+                    listener.Close();
                 listener = new Socket(AddressFamily.InterNetwork,
                                       SocketType.Stream, ProtocolType.Tcp);
                 // IPAddress.Any binds every local IPv4 interface; Bind throws SocketException if

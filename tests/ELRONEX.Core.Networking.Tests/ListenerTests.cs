@@ -24,6 +24,8 @@ namespace ELRONEX.Core.Networking.Tests
             int connections = 0;
             listener.ConnectionEvent += (s, e) => { if (++connections == 2) listener.Dispose(); };
             Assert.True(listener.ListenForConnections());
+            // Listening again replaces the socket, and the new one still closes on Dispose.
+            Assert.True(listener.ListenForConnections());
             Assert.False(new TcpListener(port, logger).ListenForConnections());
 
             using (Net.Connect(port))
