@@ -56,6 +56,10 @@ namespace ELRONEX.Core.Networking.Utils {
 					Monitor.Exit(consoleLock);
 				}
 
+				// The end of input ends the shell, as exit does.
+				if (rawText == null)
+					break;
+
 				// Only a first word followed by a space is lowercased: 'S hello' gives command 's'
 				// and argument 'hello', but a bare 'EXIT' matches nothing. Unknown commands are
 				// ignored.
@@ -68,7 +72,10 @@ namespace ELRONEX.Core.Networking.Utils {
 
 				switch (command) {
 				case "c":
-					IPAddress addr = IPAddress.Parse(arg);
+					// A missing or malformed address is ignored, as an unknown command is.
+					IPAddress addr;
+					if (!IPAddress.TryParse(arg, out addr))
+						break;
 					// Connects to the typed address on the port given to Start.
 					sessionManager.EstablishConnection(new IPEndPoint(addr, port));
 					break;

@@ -83,6 +83,8 @@ namespace ELRONEX.Core.Networking.Tests
                 using var master = new ShellProcess(port, "master");
                 master.Prompted();
                 master.Type("no-such-command here");
+                master.Type("c");
+                master.Type("c not-an-address");
                 master.Type("c 127.0.0.1");
                 Thread.Sleep(500);
                 master.Type("s hello");
