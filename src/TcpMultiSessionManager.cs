@@ -54,10 +54,18 @@ namespace ELRONEX.Core.Networking
         {
             var socket = TcpSocketFactory.Invoke();
             // IPAddress.Parse takes only a literal address and throws on anything else before any
-            // connect starts. The socket is passed as state so the callback can finish or dispose
-            // it.
-            socket.BeginConnect(new IPEndPoint(IPAddress.Parse(address), port), ConnectedCallback,
-                    socket);
+            // connect starts; the socket is then disposed before the exception goes on. The socket
+            // is passed as state so the callback can finish or dispose it.
+            try
+            {
+                socket.BeginConnect(new IPEndPoint(IPAddress.Parse(address), port), ConnectedCallback,
+                        socket);
+            }
+            catch
+            {
+                socket.Dispose();
+                throw;
+            }
         }
 
         private void ConnectedCallback(IAsyncResult ar)

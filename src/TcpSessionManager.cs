@@ -59,7 +59,8 @@ namespace ELRONEX.Core.Networking
         private readonly ILogger _logger;
         /// <summary>
         /// Sockets of outgoing attempts not yet turned into a session; an entry is removed when a
-        /// session on that socket is reported, and whatever remains is disposed by Dispose.
+        /// session on that socket is reported or its connect fails, and whatever remains is
+        /// disposed by Dispose.
         /// </summary>
         private readonly ICollection<ISocket> _waitingOutgoingAttempts;
 
@@ -318,8 +319,8 @@ namespace ELRONEX.Core.Networking
 
             try
             {
-                // EndConnect throws SocketException if the connect failed; the socket then stays
-                // in _waitingOutgoingAttempts until Dispose.
+                // EndConnect throws SocketException if the connect failed; the socket is then
+                // taken from _waitingOutgoingAttempts and disposed.
                 socket.EndConnect(ar);
                 // assume connection was good and defined action will handle identification
                 _sessionHandler.HandleConnection(socket, _currentSession, _queueHandler.NetworkQueue, _messageParser, true);
@@ -329,6 +330,8 @@ namespace ELRONEX.Core.Networking
             {
                 // Failures are only logged; no event is raised and no retry is made.
                 _logger.Info("Error in TCPSessionManager Connection Call-Back: " + e.Message);
+                _waitingOutgoingAttempts.Remove(socket);
+                socket.Dispose();
             }
             catch (ConnectionException)
             {
@@ -446,11 +449,12 @@ namespace ELRONEX.Core.Networking
             // The accepted socket's remote endpoint is cast to IPEndPoint to compare addresses.
             IPAddress remoteIp = (socket.RemoteEndPoint as IPEndPoint).Address;
 
-            // While a session is active, connections from any other address are ignored and left
-            // as they are, and the same address may connect again. RemoteEndPoint is always set
-            // once a session has been active, so it is not null here.
+            // While a session is active, connections from any other address are refused and their
+            // sockets disposed, and the same address may connect again. RemoteEndPoint is always
+            // set once a session has been active, so it is not null here.
             if (ActiveConnection && !RemoteEndPoint.Address.Equals(remoteIp))
             {
+                socket.Dispose();
                 return;
             }
             try

@@ -158,9 +158,9 @@ namespace ELRONEX.Core.Networking.MessageHandler
                      // passes them to subscribers.
                      TriggerAcknowledgeEvent(this, new TriggerAcknowledgeEventArgs<T>(_pendingMessageFactory.CreatePendingMessage(_messageParser.SegmentData(_connectionMessage.AckMessageBytes, assembledMessage.MessageIdentifier), _connectionMessage.AcknowledgeMessage, false)));
                 }
-                catch
+                catch (Exception e)
                 {
-                    _logger.Info("Have nobody to subscribe to handle Ack");
+                    _logger.Info("Exception occured triggering the acknowledge: " + e.Message);
                 }
             }
         }

@@ -246,12 +246,14 @@ namespace ELRONEX.Core.Networking.Utils {
 		}
 
 		/// <summary>
-		///     Clears the data and out of order buffers. Should be used when switching u8c connections.
+		///     Clears the data and out of order buffers and their timeouts. Should be used when
+		///     switching u8c connections.
 		/// </summary>
 		public void ClearBuffers() {
 			tempData.Clear();
 			outOfOrderData.Clear();
 			pendingData.Clear();
+			dataTimeouts.Clear();
 		}
 
 		private class AssemblerPacketHolder {

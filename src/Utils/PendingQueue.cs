@@ -63,8 +63,9 @@ namespace ELRONEX.Core.Networking.Utils {
 					Clear();
 					timeoutOccurred = true;
 				}
-				CurrentSize += queueSize;
-				base.Add(key, value);
+				// Only an entry that is inserted is counted; a key already present keeps its entry.
+				if (base.Add(key, value))
+					CurrentSize += queueSize;
 				return timeoutOccurred;
 			}
 		}
