@@ -14,8 +14,13 @@ namespace ELRONEX.Core.Networking.Tests
 
         public FramingTests()
         {
+            parser = Parser(100);
+        }
+
+        private static ELRONEXMessageParser Parser(int segmentSize)
+        {
             var crc = new CRCCalculator();
-            parser = new ELRONEXMessageParser(100, new ByteParser(),
+            return new ELRONEXMessageParser(segmentSize, new ByteParser(),
                 new MessageAssembler(1000, crc, new ListLogger()), new MessageDisassembler(crc));
         }
 
@@ -57,9 +62,7 @@ namespace ELRONEX.Core.Networking.Tests
         [Fact]
         public void MessageOfMoreThan65535FramesComesBackWhole()
         {
-            var crc = new CRCCalculator();
-            var smallFrames = new ELRONEXMessageParser(1, new ByteParser(),
-                new MessageAssembler(1000, crc, new ListLogger()), new MessageDisassembler(crc));
+            var smallFrames = Parser(1);
             var payload = Payload(65537);
 
             var frames = smallFrames.SegmentData(payload, 2).SelectMany(f => f).ToArray();
