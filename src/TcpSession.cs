@@ -77,18 +77,18 @@ namespace ELRONEX.Core.Networking
         /// The four subscriptions made here are exactly the ones CloseInstance removes, so the
         /// handlers stop calling back into a closed session.
         /// </summary>
-        public TcpSession(ISocket so, IMessageHandler<T> ie, ISessionHandler<T> sh)
+        public TcpSession(ISocket socket, IMessageHandler<T> messageHandler, ISessionHandler<T> sessionHandler)
         {
             _eventSend = new AutoResetEvent(false);
 
-            _socket = so;
-            _messageHandler = ie;
-            _sessionHandler = sh;
+            _socket = socket;
+            _messageHandler = messageHandler;
+            _sessionHandler = sessionHandler;
 
-            ie.AcknowledgeReceivedEvent += RaiseAcknowledgeReceived;
-            ie.MessageReceivedEvent += RaiseMessageReceived;
-            ie.TriggerAcknowledgeEvent += MessageHandlerTriggerAcknowledgeEvent;
-            sh.MessageLostEvent += RaiseMessageLost;
+            messageHandler.AcknowledgeReceivedEvent += RaiseAcknowledgeReceived;
+            messageHandler.MessageReceivedEvent += RaiseMessageReceived;
+            messageHandler.TriggerAcknowledgeEvent += MessageHandlerTriggerAcknowledgeEvent;
+            sessionHandler.MessageLostEvent += RaiseMessageLost;
         }
 
         #region ITcpSession Members
