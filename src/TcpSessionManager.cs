@@ -47,7 +47,7 @@ namespace ELRONEX.Core.Networking
         /// <summary>
         /// Not readonly because Dispose sets it to null after unsubscribing.
         /// </summary>
-        private IConnectionHandler<T> _sessionHandler;
+        private IConnectionHandler<T> _connectionHandler;
 
         /// <summary>
         ///     Message parser object
@@ -122,7 +122,7 @@ namespace ELRONEX.Core.Networking
         public TcpSessionManager(IConnectionHandler<T> connectionHandler, IMessageParser messageParser,
                                  INetworkQueueHandler<T> queueHandler, ILogger logger)
         {
-            _sessionHandler = connectionHandler;
+            _connectionHandler = connectionHandler;
             _messageParser = messageParser;
             _queueHandler = queueHandler;
             _logger = logger;
@@ -208,7 +208,7 @@ namespace ELRONEX.Core.Networking
             // reported for it; true is passed on both outgoing paths, while listener connections
             // pass false.
             _waitingOutgoingAttempts.Add(socket);
-            _sessionHandler.HandleConnection(socket, _currentSession,
+            _connectionHandler.HandleConnection(socket, _currentSession,
                 _queueHandler.NetworkQueue, _messageParser, true);
         }
 
@@ -274,10 +274,10 @@ namespace ELRONEX.Core.Networking
                     _tcpListener.ConnectionEvent -= AddConnection;
                     _tcpListener.Dispose();
                 }
-                _sessionHandler.SessionCreatedEvent -= EstablishSession;
+                _connectionHandler.SessionCreatedEvent -= EstablishSession;
                 // After this a late ConnectCallback meets a null handler; the
                 // NullReferenceException is caught and logged there.
-                _sessionHandler = null;
+                _connectionHandler = null;
 
                 // Sockets whose attempts never became a session; those that did were removed in
                 // EstablishSession and belong to their session.
@@ -323,7 +323,7 @@ namespace ELRONEX.Core.Networking
                 // taken from _waitingOutgoingAttempts and disposed.
                 socket.EndConnect(ar);
                 // assume connection was good and defined action will handle identification
-                _sessionHandler.HandleConnection(socket, _currentSession, _queueHandler.NetworkQueue, _messageParser, true);
+                _connectionHandler.HandleConnection(socket, _currentSession, _queueHandler.NetworkQueue, _messageParser, true);
 
             }
             catch (SocketException e)
@@ -461,7 +461,7 @@ namespace ELRONEX.Core.Networking
             {
                 // false marks this as an incoming connection, unlike the true passed on the
                 // outgoing paths.
-                _sessionHandler.HandleConnection(socket, _currentSession, _queueHandler.NetworkQueue, _messageParser, false);
+                _connectionHandler.HandleConnection(socket, _currentSession, _queueHandler.NetworkQueue, _messageParser, false);
             }
             catch (SocketException)
             {
