@@ -23,10 +23,9 @@ namespace ELRONEX.Core.Networking
         private readonly ILogger logger;
         private Socket listener;
         /// <summary>
-        /// Set in the accept callback to the listening socket carried as async state, not to the
-        /// accepted connection.
+        /// Set in the accept callback to the listening socket carried as async state.
         /// </summary>
-        private Socket accepted;
+        private Socket listeningSocket;
 
         private bool disposed;
         private EventHandler connectionHandlers;
@@ -151,21 +150,21 @@ namespace ELRONEX.Core.Networking
 
         private void TcpListenerAcceptCallback(IAsyncResult o)
         {
-            accepted = (Socket) o.AsyncState;
+            listeningSocket = (Socket) o.AsyncState;
             Socket socket = null;
 
             try
             {
                 // Throws ObjectDisposedException when Dispose has closed the listener while this
                 // accept was pending.
-                socket = accepted.EndAccept(o);
+                socket = listeningSocket.EndAccept(o);
             }
             catch (SocketException e)
             {
                 logger.Info("Exception occured while listening: " + e.Message);
                 // No new accept is started after this, so no further connections arrive on this
                 // socket.
-                accepted.Close();
+                listeningSocket.Close();
                 FireConnectionInterruptedEvent(e);
                 return;
             }
@@ -190,7 +189,7 @@ namespace ELRONEX.Core.Networking
             // handler may have disposed the listener meanwhile, which ends the loop quietly.
             try
             {
-                accepted.BeginAccept(TcpListenerAcceptCallback, accepted);
+                listeningSocket.BeginAccept(TcpListenerAcceptCallback, listeningSocket);
             }
             catch (ObjectDisposedException)
             {
