@@ -85,11 +85,11 @@ namespace ELRONEX.Core.Networking.ConnectionHandlers
                     // that remain until it reaches the length of the connection message.
                     while (writeLength < MessageHandlerFactory.ConnectionMessage.ConnectionMessageBytes.Length)
                     {
-                        int read = socket.Send(MessageHandlerFactory.ConnectionMessage.ConnectionMessageBytes, writeLength, MessageHandlerFactory.ConnectionMessage.ConnectionMessageBytes.Length - writeLength, SocketFlags.None);
-                        writeLength += read;
+                        int sent = socket.Send(MessageHandlerFactory.ConnectionMessage.ConnectionMessageBytes, writeLength, MessageHandlerFactory.ConnectionMessage.ConnectionMessageBytes.Length - writeLength, SocketFlags.None);
+                        writeLength += sent;
                         // A send that reports zero bytes is treated as a dead connection; without
                         // this check the loop could repeat forever.
-                        if (read == 0)
+                        if (sent == 0)
                         {
                             throw new SocketException();
                         }
