@@ -36,7 +36,7 @@ namespace ELRONEX.Core.Networking.Utils {
 		/// </summary>
 		private readonly Queue<ushort> pendingData;
 
-		private readonly ILogger calculatorLogger;
+		private readonly ILogger logger;
 		private readonly ICRCCalculator crcCalculator;
 
 		/// <summary>
@@ -48,8 +48,8 @@ namespace ELRONEX.Core.Networking.Utils {
 		/// Both are zero until the first constructor or a setter assigns them. AppendData uses
 		/// their sum as the frame length and as a divisor, so a zero sum makes it throw.
 		/// </summary>
-		private int replacementSegmentSize;
-		private int replacementHeaderSize;
+		private int segmentSize;
+		private int headerSize;
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="MessageAssembler" /> class.
@@ -61,8 +61,8 @@ namespace ELRONEX.Core.Networking.Utils {
 		/// <param name="logger"> The logger. </param>
 		public MessageAssembler(int segmentSize, int headerSize, int timeout, ICRCCalculator calc, ILogger logger)
 			: this(timeout, calc, logger) {
-			replacementSegmentSize = segmentSize;
-			replacementHeaderSize = headerSize;
+			this.segmentSize = segmentSize;
+			this.headerSize = headerSize;
 		}
 
 		/// <summary>
@@ -81,7 +81,7 @@ namespace ELRONEX.Core.Networking.Utils {
 			pendingData = new Queue<ushort>();
 			crcCalculator = calc;
 			this.timeout = timeout;
-			calculatorLogger = logger;
+			this.logger = logger;
 		}
 
 		/// <summary>
@@ -89,7 +89,7 @@ namespace ELRONEX.Core.Networking.Utils {
 		/// </summary>
 		/// <param name="size"> The size in bytes. </param>
 		public void SetSegmentSize(int size) {
-			replacementSegmentSize = size;
+			segmentSize = size;
 		}
 
 		/// <summary>
@@ -97,7 +97,7 @@ namespace ELRONEX.Core.Networking.Utils {
 		/// </summary>
 		/// <param name="size"> The size. </param>
 		public void SetHeaderSize(int size) {
-			replacementHeaderSize = size;
+			headerSize = size;
 		}
 
 		/// <summary>
@@ -109,7 +109,7 @@ namespace ELRONEX.Core.Networking.Utils {
 			// A buffer that is not a whole number of frames is dropped untouched, while an empty
 			// buffer passes and the loop does nothing. Example: with segment 100 and header 18, a
 			// 236-byte buffer holds two frames, but a 237-byte buffer is dropped.
-			if (dataBytes.Length%(replacementSegmentSize + replacementHeaderSize) != 0)
+			if (dataBytes.Length%(segmentSize + headerSize) != 0)
 				return;
 
 			int n = 0;
@@ -118,11 +118,11 @@ namespace ELRONEX.Core.Networking.Utils {
 				// 8-11 the piece number, 12-15 the piece count, 16-17 the data length, and the
 				// data follows. The CRC covers everything from byte 6 to the end of the frame.
 				ushort CRC = BitConverter.ToUInt16(dataBytes, n + 4);
-				var protectedArea = new byte[replacementHeaderSize + replacementSegmentSize - 6];
+				var protectedArea = new byte[headerSize + segmentSize - 6];
 
 				//skip the U5D964 at start, because we don't know the length yet
 				//skip the CRC value in the protect area
-				Buffer.BlockCopy(dataBytes, n + 6, protectedArea, 0, replacementHeaderSize - 6 + replacementSegmentSize);
+				Buffer.BlockCopy(dataBytes, n + 6, protectedArea, 0, headerSize - 6 + segmentSize);
 
 				//validate the CRC
 				ushort expected = crcCalculator.CRCCalc(0, protectedArea);
@@ -134,11 +134,11 @@ namespace ELRONEX.Core.Networking.Utils {
 					ushort dataLength = BitConverter.ToUInt16(dataBytes, n + 16);
 
 					//reject header values that do not fit the frame layout
-					if (dataLength > replacementSegmentSize || sequenceLength == 0 || number == 0 || number > sequenceLength) {
-						calculatorLogger.Info("Data invalid.");
+					if (dataLength > segmentSize || sequenceLength == 0 || number == 0 || number > sequenceLength) {
+						logger.Info("Data invalid.");
 						// Skips the bad frame but keeps reading the rest of the buffer. Piece
 						// numbers start at 1 and cannot exceed the piece count.
-						n = n + replacementHeaderSize + replacementSegmentSize;
+						n = n + headerSize + segmentSize;
 						continue;
 					}
 
@@ -146,12 +146,12 @@ namespace ELRONEX.Core.Networking.Utils {
 					var segment = new byte[dataLength];
 					// Only dataLength bytes are taken; the rest of the segment area is padding, as
 					// in a short last frame.
-					Buffer.BlockCopy(dataBytes, n + replacementHeaderSize, segment, 0, dataLength);
+					Buffer.BlockCopy(dataBytes, n + headerSize, segment, 0, dataLength);
 
 					//create a buffer if one doesn't exist
 					if (!tempData.ContainsKey(packetID))
 						tempData.Add(packetID, new AssemblerPacketHolder {
-							dataSegments = new List<byte>(replacementSegmentSize)
+							dataSegments = new List<byte>(segmentSize)
 							, expectedIndex = 1
 						});
 
@@ -210,10 +210,10 @@ namespace ELRONEX.Core.Networking.Utils {
 					}
 				}
 				else
-					calculatorLogger.Info("Data invalid.");
+					logger.Info("Data invalid.");
 
 				//moving on to next segment area
-				n = n + replacementHeaderSize + replacementSegmentSize;
+				n = n + headerSize + segmentSize;
 			}
 		}
 
