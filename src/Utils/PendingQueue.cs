@@ -50,23 +50,23 @@ namespace ELRONEX.Core.Networking.Utils {
 		/// </summary>
 		/// <param name="key">The key.</param>
 		/// <param name="value">The message.</param>
-		/// <returns>A value indicating if timeout removal occurred.</returns>
+		/// <returns>A value indicating if the queue was full and was cleared first.</returns>
 		public override bool Add(ushort key, PendingMessage<T> value) {
 			// Example: 3 frames of 118 bytes count as 354 bytes.
-			int queueSize = value.Message.Count*value.FrameSize;
+			int entrySize = value.Message.Count*value.FrameSize;
 
-			bool timeoutOccurred = false;
+			bool wasFull = false;
 			lock (SyncLock) {
 				// The whole table is cleared, not just the oldest entries. The new entry is then
 				// added even if it alone exceeds MaxSize.
-				if (CurrentSize + queueSize > MaxSize) {
+				if (CurrentSize + entrySize > MaxSize) {
 					Clear();
-					timeoutOccurred = true;
+					wasFull = true;
 				}
 				// Only an entry that is inserted is counted; a key already present keeps its entry.
 				if (base.Add(key, value))
-					CurrentSize += queueSize;
-				return timeoutOccurred;
+					CurrentSize += entrySize;
+				return wasFull;
 			}
 		}
 
@@ -89,8 +89,8 @@ namespace ELRONEX.Core.Networking.Utils {
 					return false;
 				}
 				// Subtracts the same product that Add counted for this entry.
-				int queueSize = value.Message.Count*value.FrameSize;
-				CurrentSize -= queueSize;
+				int entrySize = value.Message.Count*value.FrameSize;
+				CurrentSize -= entrySize;
 				return Table.Remove(key);
 			}
 		}
