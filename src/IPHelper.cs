@@ -34,7 +34,7 @@ namespace ELRONEX.Core.Networking
             uint buflen =
 	            (uint) Marshal.SizeOf(typeof (IP_ADAPTER_ADDRESSES));
 			
-            IntPtr ptr = Marshal.AllocHGlobal(new IntPtr(buflen).ToInt32());
+            IntPtr ptr = Marshal.AllocHGlobal((int) buflen);
 
             // Family 2 is AF_INET, so only IPv4 addresses are returned; flag 0 requests the
             // default address lists.
@@ -58,9 +58,8 @@ namespace ELRONEX.Core.Networking
             }
 
 
-            // On any other status the adapter counts as not connected; the casts compare the raw
-            // code values.
-            if ((uint) ret == (uint) IPHelperErrors.Error_Success)
+            // On any other status the adapter counts as not connected.
+            if (ret == IPHelperErrors.Error_Success)
             {
                 result = IsDeviceUp(ptr);
             }
