@@ -75,11 +75,9 @@ namespace ELRONEX.Core.Networking.NetworkQueueHandler
             // Post-increment: the current identifier becomes the queue key, and the next call
             // starts from the value after it. The return value is whatever the queue's Add
             // reports.
-            var result =  NetworkQueue.Add(MessageIdentifier++,
+            return NetworkQueue.Add(MessageIdentifier++,
                 _pendingMessageFactory.CreatePendingMessage(
                     pendingMessageData, message, isHeartbeat));
-
-            return result; 
         }
     }
 }
