@@ -86,13 +86,13 @@ namespace ELRONEX.Core.Networking.Utils {
 		public ICollection<byte[]> SegmentData(byte[] data, ushort sendIdentifier) {
 			// The piece count rounds up: 250 bytes with segment 100 gives 3 frames carrying 100,
 			// 100 and 50 bytes.
-			uint number = (uint) Math.Ceiling((double) data.Length/segmentSize);
-			var messageBuffers = new List<byte[]>((int) number);
+			uint sequenceLength = (uint) Math.Ceiling((double) data.Length/segmentSize);
+			var messageBuffers = new List<byte[]>((int) sequenceLength);
 			byte[] packetIDBit = BitConverter.GetBytes(sendIdentifier);
-			byte[] seqLengthBit = BitConverter.GetBytes(number);
+			byte[] seqLengthBit = BitConverter.GetBytes(sequenceLength);
 
 			//generate the messagebuffers
-			for (uint i = 0; i < number; i++) {
+			for (uint i = 0; i < sequenceLength; i++) {
 				// Every frame has the same length, so the last one is zero-padded after its data;
 				// the assembler relies on this fixed length.
 				var messageBuffer = new byte[segmentSize + headerSize];
